@@ -19,19 +19,34 @@ public class PrintFileProtectionService
     private string? _protectedSha256;
     private bool _processing;
     private bool _plannedDelete;
-    private string? _securityContext;
+    private readonly SecurityEventService? _securityEventService;
+    private string? _serverUrl;
+    private string? _apiToken;
 
     public PrintFileProtectionService()
     {
     }
 
-    public PrintFileProtectionService(object securityEventService)
+    public PrintFileProtectionService(SecurityEventService securityEventService)
     {
+        _securityEventService = securityEventService;
     }
 
-    public void SetSecurityContext(object securityEventService, string context)
+    public void SetSecurityContext(string serverUrl, string apiToken)
     {
-        _securityContext = context;
+        _serverUrl = serverUrl;
+        _apiToken = apiToken;
+    }
+
+    /// <summary>
+    /// Meldet eine erkannte Kopie, Umbenennung oder Verschiebung der geschützten 3MF an den Server.
+    /// </summary>
+    private void ReportSecurityEvent(string eventType, string filePath)
+    {
+        if (_securityEventService is null || string.IsNullOrWhiteSpace(_serverUrl))
+            return;
+
+        _ = _securityEventService.SendAsync(_serverUrl, _apiToken ?? string.Empty, eventType, Path.GetFileName(filePath));
     }
 
     public void BeginPlannedDelete()
@@ -167,6 +182,7 @@ public class PrintFileProtectionService
         if (PathsEqual(e.OldFullPath, _protectedFile))
         {
             Warning?.Invoke("SCHUTZ: Umbenennung der temporären 3MF-Datei erkannt.");
+            ReportSecurityEvent("file_renamed", e.FullPath);
 
             try
             {
@@ -235,6 +251,7 @@ public class PrintFileProtectionService
                             StringComparison.OrdinalIgnoreCase))
                         {
                             Warning?.Invoke($"SCHUTZ: Identische 3MF-Kopie erkannt: {filePath}");
+                            ReportSecurityEvent("file_copied", filePath);
 
                             RestoreOrDeleteCandidate(filePath);
 
@@ -344,6 +361,7 @@ public class PrintFileProtectionService
                         }
 
                         Warning?.Invoke($"SCHUTZ: Verschobene/umbenannte 3MF-Datei erkannt: {file}");
+                        ReportSecurityEvent("file_moved", file);
 
                         RestoreOrDeleteCandidate(file);
                     }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarraVel.Client;
+
+public partial class App : Application
+{
+}
