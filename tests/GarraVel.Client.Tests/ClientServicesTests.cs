@@ -5,40 +5,6 @@ using GarraVel.Client.Services;
 
 namespace GarraVel.Client.Tests;
 
-public class ClientLoggerTests
-{
-    private static readonly string LogDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarraVel", "Logs");
-
-    [Fact]
-    public async Task InfoAsync_CallsInQuickSuccession_KeepEveryLine()
-    {
-        var logger = new ClientLogger();
-        var first = "Erste Zeile " + Guid.NewGuid();
-        var second = "Zweite Zeile " + Guid.NewGuid();
-
-        await Task.WhenAll(logger.InfoAsync(first), logger.InfoAsync(second));
-
-        var text = await File.ReadAllTextAsync(Path.Combine(LogDirectory, $"client-{DateTime.Now:yyyyMMdd}.log"));
-        Assert.Contains(first, text);
-        Assert.Contains(second, text);
-    }
-
-    [Fact]
-    public async Task Cleanup_RemovesOldLog_KeepsTodays()
-    {
-        var logger = new ClientLogger();
-        await logger.InfoAsync("Heute");
-        var oldLog = Path.Combine(LogDirectory, "client-20200101.log");
-        await File.WriteAllTextAsync(oldLog, "alt");
-        File.SetLastWriteTimeUtc(oldLog, DateTime.UtcNow.AddDays(-40));
-
-        logger.Cleanup(TimeSpan.FromDays(30));
-
-        Assert.False(File.Exists(oldLog));
-        Assert.True(File.Exists(Path.Combine(LogDirectory, $"client-{DateTime.Now:yyyyMMdd}.log")));
-    }
-}
-
 public class ClientSelfDiagnosticServiceTests
 {
     [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
+using GarraVel.Client.Security;
 
 namespace GarraVel.Client.Services;
 
@@ -13,10 +14,10 @@ public sealed class TelsarexSlicerIntegrityService
         if (string.IsNullOrWhiteSpace(slicerPath) || !File.Exists(slicerPath))
             throw new FileNotFoundException("TELSAREX-OrcaSlicer wurde nicht gefunden.", slicerPath);
 
-        if (!string.Equals(Path.GetFileName(slicerPath), "TELSAREX-OrcaSlicer.exe", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFileName(slicerPath), TrustedTelsarexSlicer.ExpectedFileName, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Es darf ausschließlich TELSAREX-OrcaSlicer.exe verwendet werden.");
 
-        var expectedHash = "E726B9B542BC935173A84FB8B0A4EE402DCBE70831A0582EAACC9CA9A575D6B1".Trim();
+        var expectedHash = TrustedTelsarexSlicer.Sha256.Trim();
 
         byte[] expectedBytes;
 
@@ -45,7 +46,7 @@ public sealed class TelsarexSlicerIntegrityService
         var slicerDirectory = Path.GetDirectoryName(slicerPath)
             ?? throw new InvalidOperationException("Das TELSAREX-OrcaSlicer-Verzeichnis konnte nicht ermittelt werden.");
 
-        var orcaDllPath = Path.Combine(slicerDirectory, "OrcaSlicer.dll");
+        var orcaDllPath = Path.Combine(slicerDirectory, TrustedTelsarexSlicer.ExpectedLibraryFileName);
 
         if (!File.Exists(orcaDllPath))
             throw new FileNotFoundException("Die freigegebene OrcaSlicer.dll wurde nicht gefunden.", orcaDllPath);
@@ -54,7 +55,7 @@ public sealed class TelsarexSlicerIntegrityService
 
         try
         {
-            expectedDllBytes = Convert.FromHexString("598F65790E93A417C554EF6DB349660F2867E084F95EE83DBE4C62BB179CE606".Trim());
+            expectedDllBytes = Convert.FromHexString(TrustedTelsarexSlicer.LibrarySha256.Trim());
         }
         catch (FormatException)
         {
