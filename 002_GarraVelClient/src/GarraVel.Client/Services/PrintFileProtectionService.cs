@@ -43,10 +43,7 @@ public class PrintFileProtectionService
     /// </summary>
     private void ReportSecurityEvent(string eventType, string filePath)
     {
-        if (_securityEventService is null || string.IsNullOrWhiteSpace(_serverUrl))
-            return;
-
-        _ = _securityEventService.SendAsync(_serverUrl, _apiToken ?? string.Empty, eventType, Path.GetFileName(filePath));
+        _ = _securityEventService?.SendAsync(_serverUrl ?? string.Empty, _apiToken ?? string.Empty, eventType, Path.GetFileName(filePath));
     }
 
     public void BeginPlannedDelete()
