@@ -91,5 +91,12 @@ public class UserFolderTests
         Assert.Equal(first, second);
         Assert.StartsWith("orca-client-", first.InstallationId);
         Assert.StartsWith("device-", first.DeviceId);
+
+        // Eine abgebrochene Schreibung hinterlässt eine abgeschnittene Datei: Es wird eine neue Identität angelegt.
+        var identityPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TELSAREX-FileLicense", "OrcaLicense.Client", "universal-identity.json");
+        await File.WriteAllTextAsync(identityPath, "{\"installationId\": \"orca-cl");
+        var recreated = await new UniversalClientIdentityStore().LoadOrCreateAsync();
+        Assert.Equal(recreated, await new UniversalClientIdentityStore().LoadOrCreateAsync());
+        Assert.Equal(first.DeviceId, recreated.DeviceId);
     }
 }

@@ -594,6 +594,13 @@ public class PrintFileProtectionService
 
                 lock (_watcherLock)
                 {
+                    // Eine ausgefallene Überwachung (z. B. Laufwerk abgezogen und wieder eingesteckt) wird ersetzt.
+                    foreach (var failed in _watchers.FindAll(w => !w.EnableRaisingEvents && PathsEqual(w.Path, root)))
+                    {
+                        _watchers.Remove(failed);
+                        failed.Dispose();
+                    }
+
                     if (_watchers.Any(w => PathsEqual(w.Path, root)))
                         continue;
 

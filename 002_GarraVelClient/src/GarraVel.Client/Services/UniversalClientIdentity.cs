@@ -34,7 +34,16 @@ public sealed class UniversalClientIdentityStore
             if (File.Exists(_identityPath))
             {
                 await using var existing = File.OpenRead(_identityPath);
-                var identity = await JsonSerializer.DeserializeAsync<UniversalClientIdentity>(existing, JsonOptions, cancellationToken);
+                UniversalClientIdentity? identity;
+                try
+                {
+                    identity = await JsonSerializer.DeserializeAsync<UniversalClientIdentity>(existing, JsonOptions, cancellationToken);
+                }
+                catch (JsonException)
+                {
+                    // Beschädigte oder abgeschnittene Datei (z. B. nach abgebrochenem Schreiben): neue Identität anlegen.
+                    identity = null;
+                }
                 if (identity is not null && !string.IsNullOrWhiteSpace(identity.InstallationId) && !string.IsNullOrWhiteSpace(identity.DeviceId))
                     return identity;
             }
