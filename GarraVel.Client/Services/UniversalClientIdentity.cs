@@ -21,10 +21,9 @@ public sealed class UniversalClientIdentityStore
 
     public UniversalClientIdentityStore()
     {
-        var roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TELSAREX-FileLicense", "OrcaLicense.Client");
-        // JsonOptions wird unten übergeben
+        var identityDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TELSAREX-FileLicense", "OrcaLicense.Client");
 
-        _identityPath = Path.Combine(roaming, "universal-identity.json");
+        _identityPath = Path.Combine(identityDirectory, "universal-identity.json");
     }
 
     public async Task<UniversalClientIdentity> LoadOrCreateAsync(CancellationToken cancellationToken = default)

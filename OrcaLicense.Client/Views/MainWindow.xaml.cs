@@ -1658,7 +1658,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ChooseSolbevanStudio_Click(object sender, RoutedEventArgs e)
+    private void ChooseOrcaSlicer_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog
         {
