@@ -211,7 +211,7 @@ public sealed class LicenseApiClient
         using var request = CreateRequest(HttpMethod.Get, downloadUrl, apiToken);
         using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
         {
             throw new ApiAuthenticationException("Geräte-Token ist ungültig oder wurde widerrufen.");
         }
@@ -397,10 +397,8 @@ public sealed class LicenseApiClient
 
     private static string? GetFileName(HttpResponseMessage response)
     {
-        var fileName = response.Content.Headers.ContentDisposition?.FileNameStar?.Trim('"')
+        return response.Content.Headers.ContentDisposition?.FileNameStar?.Trim('"')
             ?? response.Content.Headers.ContentDisposition?.FileName?.Trim('"');
-
-        return fileName;
     }
 
     private static string SanitizeFileName(string fileName)

@@ -283,8 +283,7 @@ public sealed class ThreeMfGeometricWatermarkService
         {
             for (int column = 0; column < 10; column++)
             {
-                bool bit = IsMarkedCell(payload, row, column);
-                if (bit)
+                if (IsMarkedCell(payload, row, column))
                 {
                     AddBox(ns, vertices, triangles, vertexStart, crossAxes[0], crossAxes[1], normalAxis,
                         origin[crossAxes[0]] + column * cellSize,

@@ -149,7 +149,7 @@ public partial class MainWindow : Window
                     {
                         if (TryReadSettings(out var settings))
                         {
-                            var currentHardwareHash = GarraVel.Client.Services.HardwareFingerprint.CreateHash();
+                            var currentHardwareHash = HardwareFingerprint.CreateHash();
                             var clientVersion = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "unbekannt";
                             var requestWindow = new PersonalLicenseRequestWindow(
                                 _apiClient,
@@ -544,7 +544,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var currentHardwareHash = GarraVel.Client.Services.HardwareFingerprint.CreateHash();
+            var currentHardwareHash = HardwareFingerprint.CreateHash();
             var clientVersion = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "unbekannt";
             var requestWindow = new PersonalLicenseRequestWindow(
                 _apiClient,
@@ -866,8 +866,7 @@ public partial class MainWindow : Window
 
     private async void CatalogDataGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        var selectedItem = CatalogDataGrid.SelectedItem;
-        var selected = selectedItem as LicenseCatalogItem;
+        var selected = CatalogDataGrid.SelectedItem as LicenseCatalogItem;
         if (selected is null)
         {
             _selectedCatalogItem = null;
@@ -1130,7 +1129,7 @@ public partial class MainWindow : Window
 
             // BL3131: 3MF-Anzeigeinformationen schreiben
             var geometricWatermarkService =
-                new GarraVel.Client.Services.ThreeMfGeometricWatermarkService(
+                new ThreeMfGeometricWatermarkService(
                     AppendLog);
 
             geometricWatermarkService.AddWatermark(
@@ -1141,7 +1140,7 @@ public partial class MainWindow : Window
                 _currentReservation.CustomerName);
 
             var watermarkService =
-                new GarraVel.Client.Services.ThreeMfWatermarkService(
+                new ThreeMfWatermarkService(
                     AppendLog);
 
             watermarkService.AddWatermark(
@@ -1158,7 +1157,7 @@ public partial class MainWindow : Window
             try
             {
                 var integrityService =
-                    new GarraVel.Client.Services.ThreeMfIntegrityService();
+                    new ThreeMfIntegrityService();
 
                 _currentFileHash =
                     integrityService.ComputeModelHash(
@@ -1186,7 +1185,7 @@ public partial class MainWindow : Window
                         _shutdownTokenSource.Token);
 
                 var licenseWatermarkService =
-                    new GarraVel.Client.Services.ThreeMfWatermarkService(
+                    new ThreeMfWatermarkService(
                         AppendLog);
 
                 licenseWatermarkService.UpdateLicenseData(
@@ -1278,7 +1277,7 @@ public partial class MainWindow : Window
             }
 
             var sliceSecurity =
-                new GarraVel.Client.Services.TelsarexSlicerIntegrityService();
+                new TelsarexSlicerIntegrityService();
 
             string executableHash =
                 sliceSecurity.Validate(
@@ -1293,7 +1292,7 @@ public partial class MainWindow : Window
                 sliceSecurity.ValidatedDllSha256);
 
             var geometricWatermarkService =
-                new GarraVel.Client.Services.ThreeMfGeometricWatermarkService(
+                new ThreeMfGeometricWatermarkService(
                     AppendLog);
 
             geometricWatermarkService.ValidateWatermark(
@@ -1304,7 +1303,7 @@ public partial class MainWindow : Window
                 _currentReservation.CustomerName);
 
             var watermarkService =
-                new GarraVel.Client.Services.ThreeMfWatermarkService(
+                new ThreeMfWatermarkService(
                     AppendLog);
 
             watermarkService.ValidateWatermark(
@@ -1410,7 +1409,7 @@ public partial class MainWindow : Window
             // BL3139: Vor der Bestätigung müssen Lizenzmetadaten
             // und Anzeigewasserzeichen weiterhin vorhanden sein.
             var watermarkService =
-                new GarraVel.Client.Services.ThreeMfWatermarkService(
+                new ThreeMfWatermarkService(
                     AppendLog);
 
             watermarkService.ValidateWatermark(
@@ -1421,7 +1420,7 @@ public partial class MainWindow : Window
                 _currentFileHash ?? string.Empty);
 
             var geometricWatermarkService =
-                new GarraVel.Client.Services.ThreeMfGeometricWatermarkService(
+                new ThreeMfGeometricWatermarkService(
                     AppendLog);
 
             geometricWatermarkService.ValidateWatermark(
@@ -1594,14 +1593,14 @@ public partial class MainWindow : Window
     }
 
     private async void MainWindow_PreviewKeyDown(object sender,
-        System.Windows.Input.KeyEventArgs e)
+        KeyEventArgs e)
     {
         if (e.Key !=
-            System.Windows.Input.Key.D ||
-            !System.Windows.Input.Keyboard.Modifiers.HasFlag(
-                System.Windows.Input.ModifierKeys.Control) ||
-            !System.Windows.Input.Keyboard.Modifiers.HasFlag(
-                System.Windows.Input.ModifierKeys.Shift))
+            Key.D ||
+            !Keyboard.Modifiers.HasFlag(
+                ModifierKeys.Control) ||
+            !Keyboard.Modifiers.HasFlag(
+                ModifierKeys.Shift))
         {
             return;
         }
