@@ -1127,7 +1127,7 @@ public partial class MainWindow : Window
                 "Temporäre 3MF-Datei bereit: " +
                 Path.GetFileName(_downloadedFilePath));
 
-            // BL3131: 3MF-Anzeigeinformationen schreiben
+            // 3MF-Anzeigeinformationen schreiben
             var geometricWatermarkService =
                 new ThreeMfGeometricWatermarkService(
                     AppendLog);
@@ -1151,7 +1151,7 @@ public partial class MainWindow : Window
                 _currentReservation.CreatorName,
                 _currentReservation.CustomerName);
 
-            // BL3136/BL3137: Model-Hash öffentlich berechnen und an den
+            // Model-Hash öffentlich berechnen und an den
             // Server übermitteln. Ohne Hash darf die Datei nicht geöffnet
             // werden; Client und alle 3MF-Metadaten müssen übereinstimmen.
             try
@@ -1406,7 +1406,7 @@ public partial class MainWindow : Window
         {
             SetBusy("3MF-Datei wird geprüft...");
 
-            // BL3139: Vor der Bestätigung müssen Lizenzmetadaten
+            // Vor der Bestätigung müssen Lizenzmetadaten
             // und Anzeigewasserzeichen weiterhin vorhanden sein.
             var watermarkService =
                 new ThreeMfWatermarkService(
