@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Http.Json;
-using System.Buffers;
-using System.Net.Mime;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace TELSAREX.UniversalClientSdk;
 public sealed record BootstrapDetails(
