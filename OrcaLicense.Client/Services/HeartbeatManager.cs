@@ -115,6 +115,9 @@ public sealed class HeartbeatManager : IDisposable
         catch (OperationCanceledException) when (_shutdownToken.IsCancellationRequested)
         {
         }
+        catch (Exception) when (_disposed)
+        {
+        }
         catch (DeviceBlockedException ex)
         {
             SetDeviceBlocked();

@@ -481,7 +481,10 @@ public partial class MainWindow : Window
                 AppendLog("API v3: Beenden des Universal Clients fehlgeschlagen: " + exception.Message);
             }
         }
-        _licenseActionGate.Dispose();
+        if (_licenseActionGate.Wait(0))
+        {
+            _licenseActionGate.Dispose();
+        }
         _shutdownTokenSource.Dispose();
     }
 
