@@ -249,9 +249,7 @@ public sealed class LicenseApiClient
             fileName = fileName[..^4];
         }
         
-        var decryptedDir = Path.Combine(Path.GetTempPath(), "GarraVel", "decrypted");
-        Directory.CreateDirectory(decryptedDir);
-        var targetPath = Path.Combine(decryptedDir, fileName);
+        var targetPath = Path.Combine(downloadDirectory, fileName);
         
         await File.WriteAllBytesAsync(targetPath, decryptedFileBytes, cancellationToken);
         _log?.Invoke("AES-GCM: 3MF-Datei erfolgreich entschlüsselt.");
@@ -361,6 +359,7 @@ public sealed class LicenseApiClient
         }
         catch (JsonException)
         {
+            ThrowIfAuthenticationFailed(response, null);
             throw new InvalidOperationException("Ungültige Serverantwort: " + text);
         }
     }

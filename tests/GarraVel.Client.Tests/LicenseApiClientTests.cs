@@ -53,15 +53,21 @@ public class LicenseApiClientTests
     }
 
     [Fact]
-    public async Task Heartbeat_SendsBearerToken_AndWithoutTokenSendsNothing()
+    public async Task Heartbeat_SendsBearerToken_WithoutTokenSendsNothing_AndBareRefusalIsAuthenticationError()
     {
-        var (client, handler) = Create((_, _) => TestHandler.Json("""{"success":true,"data":{"device_id":7}}"""));
+        var revoked = false;
+        var (client, handler) = Create((_, _) => revoked
+            ? new HttpResponseMessage(HttpStatusCode.Unauthorized)
+            : TestHandler.Json("""{"success":true,"data":{"device_id":7}}"""));
 
         var data = await client.HeartbeatAsync(Server, "geraet-token");
         await Assert.ThrowsAsync<ApiAuthenticationException>(() => client.HeartbeatAsync(Server, ""));
+        revoked = true;
+        await Assert.ThrowsAsync<ApiAuthenticationException>(() => client.HeartbeatAsync(Server, "geraet-token"));
 
         Assert.Equal(7, data.DeviceId);
-        var request = Assert.Single(handler.Requests).Request;
+        Assert.Equal(2, handler.Requests.Count);
+        var request = handler.Requests[0].Request;
         Assert.Equal("Bearer geraet-token", request.Headers.Authorization!.ToString());
         Assert.EndsWith("/api/v1/license/heartbeat", request.RequestUri!.AbsolutePath);
     }
@@ -96,7 +102,7 @@ public class LicenseApiClientTests
 
         var path = await client.DownloadAsync(Server, "https://anderer.host/api/v1/print/download/job-1", downloadDirectory, "geraet-token", "dl-token");
 
-        Assert.Equal(fileName, Path.GetFileName(path));
+        Assert.Equal(Path.Combine(downloadDirectory, fileName), path);
         Assert.Equal(original, await File.ReadAllBytesAsync(path));
         Assert.Equal(Server + "/api/v1/print/download/job-1", handler.Requests[0].Request.RequestUri!.ToString());
         File.Delete(path);
