@@ -259,7 +259,7 @@ public sealed class ThreeMfGeometricWatermarkService
             bounds.MaxZ - bounds.MinZ,
         };
         var normalAxis = Array.IndexOf(size, size.Min());
-        var crossAxes = Enumerable.Range(0, 3).Where(axis => axis != normalAxis).ToArray();
+        var crossAxes = new[] { (normalAxis + 1) % 3, (normalAxis + 2) % 3 };
         var crossMinimum = Math.Min(size[crossAxes[0]], size[crossAxes[1]]);
         if (crossMinimum <= 0 || size[normalAxis] <= 0)
         {

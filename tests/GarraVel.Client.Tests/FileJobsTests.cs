@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
 using GarraVel.Client.Models;
@@ -74,6 +75,37 @@ public class FileJobsTests
         var exception = Assert.Throws<InvalidOperationException>(
             () => new ThreeMfGeometricWatermarkService().ValidateWatermark(path, Job, Device, "Ersteller", "Kunde"));
         Assert.Contains("verändert", exception.Message);
+    }
+
+    [Fact]
+    public void GeometricWatermark_MarkerBoxesFaceOutward_AlsoWhenThinInY()
+    {
+        // Der Testquader ist 40×30×5 mm; mit getauschtem y und z ist er in Y am dünnsten.
+        var thinInY = ThreeMfTestFile.CubeModel.Replace(" y=", " t=").Replace(" z=", " y=").Replace(" t=", " z=");
+        foreach (var content in new[] { ThreeMfTestFile.CubeModel, thinInY })
+        {
+            var path = ThreeMfTestFile.Create(content: content);
+            new ThreeMfGeometricWatermarkService().AddWatermark(path, Job, Device, "Ersteller", "Kunde");
+            using var archive = ZipFile.OpenRead(path);
+            var model = XDocument.Load(archive.GetEntry("3D/3dmodel.model")!.Open());
+            var points = model.Descendants().Where(element => element.Name.LocalName == "vertex")
+                .Select(vertex => new[] { "x", "y", "z" }.Select(axis => double.Parse((string)vertex.Attribute(axis)!, CultureInfo.InvariantCulture)).ToArray())
+                .ToList();
+            foreach (var triangle in model.Descendants().Where(element => element.Name.LocalName == "triangle").Skip(12))
+            {
+                var (a, b, c) = ((int)triangle.Attribute("v1")!, (int)triangle.Attribute("v2")!, (int)triangle.Attribute("v3")!);
+                var boxStart = a - (a - 8) % 8;
+                double Edge(int to, int axis) => points[to][axis] - points[a][axis];
+                double Outward(int axis) => points[a][axis] - Enumerable.Range(boxStart, 8).Average(index => points[index][axis]);
+                var normal = new[]
+                {
+                    Edge(b, 1) * Edge(c, 2) - Edge(b, 2) * Edge(c, 1),
+                    Edge(b, 2) * Edge(c, 0) - Edge(b, 0) * Edge(c, 2),
+                    Edge(b, 0) * Edge(c, 1) - Edge(b, 1) * Edge(c, 0),
+                };
+                Assert.True(normal[0] * Outward(0) + normal[1] * Outward(1) + normal[2] * Outward(2) > 0);
+            }
+        }
     }
 
     [Fact]
