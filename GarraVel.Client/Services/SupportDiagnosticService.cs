@@ -87,7 +87,7 @@ public sealed class SupportDiagnosticService
         foreach (var root in roots)
         {
             if (!Directory.Exists(root)) continue;
-            IEnumerable<string> found; try { found = Directory.EnumerateFiles(root, "*.log", SearchOption.AllDirectories); } catch { continue; }
+            IEnumerable<string> found; try { found = Directory.EnumerateFiles(root, "*.log", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).ToList(); } catch { continue; }
             foreach (var path in found)
             {
                 if (!seen.Add(path)) continue;

@@ -47,7 +47,7 @@ public sealed class TempFileManager
     {
         try
         {
-            return Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories);
+            return Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).ToList();
         }
         catch
         {

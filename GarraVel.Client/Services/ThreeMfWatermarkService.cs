@@ -134,8 +134,7 @@ public sealed class ThreeMfWatermarkService
             writer.Write($"<GarraVel>\n  <Version>2</Version>\n  <JobId>{Escape(jobUuid)}</JobId>\n  <DeviceId>{deviceId}</DeviceId>\n  <Created>{created:yyyy-MM-ddTHH:mm:ss}</Created>\n  <CreatorName>{Escape(creatorName)}</CreatorName>\n  <CustomerName>{Escape(customerName)}</CustomerName>\n  <FileHash>{Escape(fileHash)}</FileHash>\n  <Signature>{Escape(signature)}</Signature>\n  <Status>RESERVED</Status>\n</GarraVel>");
         }
 
-        File.Delete(filePath);
-        File.Move(tempPath, filePath);
+        File.Move(tempPath, filePath, overwrite: true);
     }
 
     private static string Escape(string? value)
